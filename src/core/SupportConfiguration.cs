@@ -1,0 +1,7 @@
+namespace MessageHandler.Encryption
+{
+    public class SupportConfiguration
+    {
+        public IProvideEncryptedEncryptionKeys? EncryptedProvider { get; set; }
+    }
+}
