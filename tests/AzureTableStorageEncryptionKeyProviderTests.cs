@@ -15,7 +15,7 @@ namespace MessageHandler.Encryption.Tests
         public async Task KeyStoredThroughRegisteredProviderIsReadFromTableBySupportProvider()
         {
             var keyId = NewKeyId();
-            await RegisteredProvider().AddEncryptedEncryptionKey(keyId, new EncryptedValue { Base64EncryptedValue = "QUJD", Base64IV = "SVY=" });
+            await RegisteredProvider().AddEncryptedEncryptionKey(keyId, Key("QUJD"));
 
             var key = await SupportProvider().GetEncryptedKey(keyId);
 
@@ -30,7 +30,7 @@ namespace MessageHandler.Encryption.Tests
             var provider = RegisteredProvider();
 
             Assert.Null(await provider.GetEncryptedKey(keyId));
-            await SupportProvider().AddEncryptedEncryptionKey(keyId, new EncryptedValue { Base64EncryptedValue = "QUJD", Base64IV = "SVY=" });
+            await SupportProvider().AddEncryptedEncryptionKey(keyId, Key("QUJD"));
 
             Assert.Equal("QUJD", (await provider.GetEncryptedKey(keyId))?.Base64EncryptedValue);
         }
@@ -41,7 +41,7 @@ namespace MessageHandler.Encryption.Tests
             var keyId = NewKeyId();
             var adding = RegisteredProvider();
             var preloaded = SupportProvider();
-            await adding.AddEncryptedEncryptionKey(keyId, new EncryptedValue { Base64EncryptedValue = "QUJD", Base64IV = "SVY=" });
+            await adding.AddEncryptedEncryptionKey(keyId, Key("QUJD"));
 
             await preloaded.Preload();
             await new TableClient(ConnectionString, "EncryptionKeys").DeleteEntityAsync("encryptionKeys", keyId);
@@ -56,9 +56,9 @@ namespace MessageHandler.Encryption.Tests
         {
             var keyId = NewKeyId();
             var provider = RegisteredProvider();
-            await provider.AddEncryptedEncryptionKey(keyId, new EncryptedValue { Base64EncryptedValue = "QUJD", Base64IV = "SVY=" });
+            await provider.AddEncryptedEncryptionKey(keyId, Key("QUJD"));
 
-            await provider.AddEncryptedEncryptionKey(keyId, new EncryptedValue { Base64EncryptedValue = "REVG", Base64IV = "SVY=" });
+            await provider.AddEncryptedEncryptionKey(keyId, Key("REVG"));
 
             Assert.Equal("QUJD", (await SupportProvider().GetEncryptedKey(keyId))?.Base64EncryptedValue);
         }
@@ -75,6 +75,11 @@ namespace MessageHandler.Encryption.Tests
             var configuration = new SupportConfiguration();
             configuration.AzureTableStorageEncryptionKeyProvider(ConnectionString);
             return configuration.EncryptedProvider!;
+        }
+
+        private static EncryptedValue Key(string value)
+        {
+            return new EncryptedValue { Base64EncryptedValue = value, Base64IV = "SVY=" };
         }
 
         private static string NewKeyId()
