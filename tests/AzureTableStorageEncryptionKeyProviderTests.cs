@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Azure;
 using Azure.Data.Tables;
 using MessageHandler.Encryption.AzureTableStorage;
 using Microsoft.Extensions.DependencyInjection;
@@ -52,14 +53,15 @@ namespace MessageHandler.Encryption.Tests
         }
 
         [Fact]
-        public async Task AddingStoredKeyIdAgainKeepsFirstValueInTable()
+        public async Task AddingStoredKeyIdAgainFailsAndKeepsFirstValue()
         {
             var keyId = NewKeyId();
             var provider = RegisteredProvider();
             await provider.AddEncryptedEncryptionKey(keyId, Key("QUJD"));
 
-            await provider.AddEncryptedEncryptionKey(keyId, Key("REVG"));
+            await Assert.ThrowsAnyAsync<RequestFailedException>(() => provider.AddEncryptedEncryptionKey(keyId, Key("REVG")));
 
+            Assert.Equal("QUJD", (await provider.GetEncryptedKey(keyId))?.Base64EncryptedValue);
             Assert.Equal("QUJD", (await SupportProvider().GetEncryptedKey(keyId))?.Base64EncryptedValue);
         }
 

@@ -39,9 +39,9 @@ namespace MessageHandler.Encryption
 
         public async Task AddEncryptedEncryptionKey(string keyId, EncryptedValue key)
         {
-            _cache.Set(keyId, key);
-
             await Persist(keyId, key);
+
+            _cache.Set(keyId, key);
         }
 
         public async Task Preload()
@@ -111,6 +111,7 @@ namespace MessageHandler.Encryption
             {
                 _logger?.LogInformation("Batch for encryption key {key} complete with exceptions.", keyId);
                 _logger?.LogError(e, e.Message);
+                throw;
             }
         }
     }
