@@ -92,7 +92,7 @@ namespace MessageHandler.Encryption
         {
             _logger?.LogInformation("Persisting encryption key {key}.", keyId);
             string partitionKey = "encryptionKeys";
-            List<TableTransactionAction> list = new List<TableTransactionAction>();
+            List<TableTransactionAction> batch = new List<TableTransactionAction>();
             var entity = new TableEntity()
             {
                 PartitionKey = partitionKey,
@@ -100,11 +100,11 @@ namespace MessageHandler.Encryption
             };
             entity.Add("EncryptionKey", key.Base64EncryptedValue);
             entity.Add("InitializationVector", key.Base64IV);
-            list.Add(new TableTransactionAction(TableTransactionActionType.Add, entity));
+            batch.Add(new TableTransactionAction(TableTransactionActionType.Add, entity));
             _logger?.LogInformation("Executing batch for encryption key {key}.", keyId);
             try
             {
-                await _table.SubmitTransactionAsync(list).ConfigureAwait(false);
+                await _table.SubmitTransactionAsync(batch).ConfigureAwait(false);
                 _logger?.LogInformation("Batch for encryption key {key} complete without exceptions.", keyId);
             }
             catch (Exception e)
